@@ -28,6 +28,9 @@ namespace JaldaNo
             catch { }
         }
 
+        // The approved roots as they stand, read-only to callers.
+        public IReadOnlyList<string> Roots => roots.AsReadOnly();
+
         /// <summary>
         /// Appending a trailing backslash makes the prefix test in IsAllowed match whole folder
         /// names, so a root of C:\Music does not admit C:\Music2\a.mp3.
