@@ -32,10 +32,10 @@ namespace JaldaNo
         public IReadOnlyList<string> Roots => roots.AsReadOnly();
 
         /// <summary>
-        /// Appending a trailing backslash makes the prefix test in IsAllowed match whole folder
-        /// names, so a root of C:\Music does not admit C:\Music2\a.mp3.
+        /// Appending a trailing directory separator (a backslash on Windows) makes the prefix test in
+        /// IsAllowed match whole folder names, so a root of C:\Music does not admit C:\Music2\a.mp3.
         /// </summary>
-        private static string Norm(string p) => Path.GetFullPath(p).EndsWith("\\") ? Path.GetFullPath(p) : Path.GetFullPath(p) + "\\";
+        private static string Norm(string p) => Path.GetFullPath(p).EndsWith(Path.DirectorySeparatorChar.ToString()) ? Path.GetFullPath(p) : Path.GetFullPath(p) + Path.DirectorySeparatorChar;
 
         // Records a confirmed root so the next launch reads it without asking.
         public void Allow(string p)
@@ -130,14 +130,13 @@ namespace JaldaNo
         public static List<Info> External()
         {
             List<Info> list = new List<Info>();
-            string sys = Path.GetPathRoot(Environment.SystemDirectory);
             foreach (DriveInfo d in DriveInfo.GetDrives())
             {
                 try
                 {
                     // The OS volume is excluded even when it sits on a USB bus, so the system
                     // drive is never offered as a portable collection.
-                    if (string.Equals(d.Name, sys, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (string.Equals(d.Name, Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase)) continue;
                     if (d.DriveType != DriveType.Removable && d.DriveType != DriveType.Fixed) continue;
                     if (!d.IsReady) continue;
                     StringBuilder lbl = new StringBuilder(261), fs = new StringBuilder(261);

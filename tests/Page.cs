@@ -43,7 +43,7 @@ namespace JaldaNo.Tests
             Console.SetOut(output);
             Form = new MainForm();
             Form.Show();
-            Application.DoEvents();
+            Say("");   // what the start printed
         }
 
         // Program.DataDir of this window.
@@ -95,6 +95,26 @@ namespace JaldaNo.Tests
             for (int i = 0; i < 50; i++, Thread.Sleep(100))
                 if (File.Exists(log) && File.ReadAllLines(log).Contains(args)) return true;
             return false;
+        }
+
+        // Answers the next modal file dialog as a person would: each entry is typed into its file name
+        // box and Open is clicked; with no entries, Cancel is clicked.
+        public static void Answer(params string[] entries)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                if (dialog == null) return;
+                timer.Dispose();
+                foreach (string entry in entries)
+                {
+                    dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = entry;
+                    dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
+                }
+                if (entries.Length == 0) dialog.Controls.OfType<Button>().First(b => b.Text == "Cancel").PerformClick();
+            };
+            timer.Start();
         }
 
         public void Dispose()
