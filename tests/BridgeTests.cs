@@ -36,6 +36,23 @@ namespace JaldaNo.Tests
         }
 
         [Fact]
+        public void PickFolderAllowsThePickedFolder()
+        {
+            string folder = Page.Folder("Picked"), track = Page.Write(Page.Folder(folder, "Sub"), "h.mp3");
+            using (var page = new Page())
+            {
+                Environment.SetEnvironmentVariable("PICKED_FOLDER", folder);
+                var reply = page.Ask(Send("pickFolder"));
+                Environment.SetEnvironmentVariable("PICKED_FOLDER", null);
+                Assert.Equal(new object[] { folder, "Picked" }, new[] { reply["path"], reply["name"] });
+                Assert.Equal(new[] { "dir:" + folder }, reply["sent"]);
+                Assert.Equal(new[] { "dir:" + folder }, page.Ask(Send("dirHandles", "paths", new[] { folder }))["sent"]);
+                Assert.Equal(new[] { "file:" + track }, page.Ask(Send("fileHandles", "paths", new[] { track }))["sent"]);
+                Assert.Equal(true, page.Ask(Send("pickFolder"))["cancel"]);
+            }
+        }
+
+        [Fact]
         public void PickFilesAllowsTheChosenFiles()
         {
             string music = Page.Folder("Music");
