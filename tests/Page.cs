@@ -32,8 +32,6 @@ namespace JaldaNo.Tests
             File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$@\" >> \"$0.log\"\n");
             Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            // Mono's file dialog keeps its settings there.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder());
         }
 
         public Page(string data = null)
