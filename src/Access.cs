@@ -63,14 +63,15 @@ namespace JaldaNo
             if (full.StartsWith("\\\\")) return false;      // UNC / device namespace
 
             // Saved roots are normalized again on every check, so a line that was hand-edited or
-            // stored without a trailing backslash still compares as a whole folder.
+            // stored without a trailing backslash still compares as a whole folder; a line that is
+            // no valid path admits nothing.
             foreach (string r in roots)
-                if (full.StartsWith(Norm(r), StringComparison.OrdinalIgnoreCase)) return true;
+                try { if (full.StartsWith(Norm(r), StringComparison.OrdinalIgnoreCase)) return true; } catch { }
 
             // The caller's extra folders. Positive listing only -- anything outside
             // the approved roots and these folders is refused.
             foreach (string e in extra)
-                if (full.StartsWith(Norm(e), StringComparison.OrdinalIgnoreCase)) return true;
+                try { if (full.StartsWith(Norm(e), StringComparison.OrdinalIgnoreCase)) return true; } catch { }
             return false;
         }
     }

@@ -20,7 +20,9 @@ namespace JaldaNo.Tests
             Assert.False(access.IsAllowed(Path.Combine(music, "..", "x.mp3"), none));
             Assert.False(access.IsAllowed(music + Path.DirectorySeparatorChar + "a\0.mp3", none));
             Assert.False(access.IsAllowed(Path.Combine(drive, "b.mp3"), none));
-            Assert.True(access.IsAllowed(Path.Combine(drive, "b.mp3"), new List<string> { drive }));
+            Assert.True(access.IsAllowed(Path.Combine(drive, "b.mp3"), new List<string> { "", drive }));
+            File.WriteAllLines(Path.Combine(top, "allowed.txt"), new[] { "hand\0edited", music });
+            Assert.True(new Access(Path.Combine(top, "allowed.txt")).IsAllowed(Path.Combine(music, "a.mp3"), none));
         }
 
         [Fact]
