@@ -283,7 +283,7 @@ namespace JaldaNo
                                 res["i"] = objs.Count;
                                 objs.Add(dir
                                     ? env.CreateWebFileSystemDirectoryHandle(p, CoreWebView2FileSystemHandlePermission.ReadOnly)
-                                    : (object)env.CreateWebFileSystemFileHandle(p, CoreWebView2FileSystemHandlePermission.ReadOnly));
+                                    : env.CreateWebFileSystemFileHandle(p, CoreWebView2FileSystemHandlePermission.ReadOnly));
                             }
                             else res["missing"] = true;
                             results.Add(res);
