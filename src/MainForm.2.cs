@@ -74,7 +74,7 @@ namespace JaldaNo
             try
             {
                 // The loader folder must be set before any environment is created.
-                Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(Program.ExtractLoader());
+                CoreWebView2Environment.SetLoaderDllFolderPath(Program.ExtractLoader());
 
                 var opts = new CoreWebView2EnvironmentOptions(
                     "--autoplay-policy=no-user-gesture-required --disable-background-timer-throttling --disable-renderer-backgrounding");
